@@ -118,7 +118,7 @@ internal sealed class Installation
         byte[] loader = Resource("loader");
         // The embedded loader archive is checked against a fixed hash before any of its content is
         // used.
-        if (Hash(loader) != "82F9878551030F54657792C0740D9D51A09500EEAE1FBA21106B0C441E6732C4")
+        if (Hash(loader) != "F27BC510DFE2BA072245899D224FF05E86DC87B64D79FAB005466F2631134013")
             throw new InvalidDataException("Loader-Pruefsumme ungueltig.");
         using (var archive = new ZipArchive(new MemoryStream(loader), ZipArchiveMode.Read))
             foreach (ZipArchiveEntry entry in archive.Entries)
