@@ -98,6 +98,8 @@ internal static class Updater
     internal static void AwaitPrevious()
     {
         if (!int.TryParse(Environment.GetEnvironmentVariable(Previous), out int id)) return;
+        // Cleared so that what this manager starts, such as a staged update's self-test, waits for nothing.
+        Environment.SetEnvironmentVariable(Previous, null);
         try { using var previous = Process.GetProcessById(id); previous.WaitForExit(30000); }
         catch (ArgumentException) { }
     }

@@ -33,21 +33,11 @@ public class SteamTests : IDisposable
         Assert.Equal(steam, Installation.Detect());
     }
 
-    /// <summary>
-    /// Opens the window, clicks the button with this text and returns the status message.
-    /// </summary>
     static string Click(string text)
     {
-        using var window = new MainWindow();
-        window.Show();
-        Application.DoEvents();
-        Descendants(window).OfType<Button>().Single(button => button.Text == text).PerformClick();
-        Application.DoEvents();
-        return Descendants(window).Single(control => control.AccessibleName == "Status").Text;
+        using var window = new Window();
+        return window.Click(text).Status;
     }
-
-    static IEnumerable<Control> Descendants(Control control) =>
-        control.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 
     [Fact]
     public void Play_hands_the_launch_to_Steam_only_for_its_own_folder()
