@@ -72,6 +72,14 @@ static class Game
     {
         foreach (var game in Process.GetProcessesByName("How to Fish"))
             using (game) try { game.Kill(); } catch (InvalidOperationException) { }
-        for (int wait = 0; wait < 100 && Installation.GameOpen(); wait++) Thread.Sleep(100);
+        Until(() => !Installation.GameOpen());
+    }
+
+    /// <summary>
+    /// Lets windows and processes work until condition holds, at most ten seconds.
+    /// </summary>
+    internal static void Until(Func<bool> condition)
+    {
+        for (int wait = 0; wait < 100 && !condition(); wait++) { Application.DoEvents(); Thread.Sleep(100); }
     }
 }

@@ -51,7 +51,7 @@ public class SteamTests : IDisposable
         Assert.False(File.Exists(log));
         Game.Saved(null);
         Click("&Mit Riff starten");
-        for (int wait = 0; wait < 50 && !Installation.GameOpen(); wait++) Thread.Sleep(200);
+        Game.Until(Installation.GameOpen);
         Assert.Equal("-applaunch 4001890 --doorstop-enabled true\n", File.ReadAllText(log));
         Assert.True(Installation.GameOpen());
     }

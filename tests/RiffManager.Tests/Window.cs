@@ -39,14 +39,6 @@ sealed class Window : IDisposable
     }
 
     /// <summary>
-    /// Lets the window work until condition holds, at most ten seconds.
-    /// </summary>
-    internal void Until(Func<bool> condition)
-    {
-        for (int wait = 0; wait < 100 && !condition(); wait++) { Application.DoEvents(); Thread.Sleep(100); }
-    }
-
-    /// <summary>
     /// An answer that presses the dialog's button with this text.
     /// </summary>
     internal static Action<Form> Press(string text) => dialog => Find<Button>(dialog, button => button.Text == text).PerformClick();

@@ -49,7 +49,7 @@ public class WindowTests : IDisposable
         using var window = new Window();
         string before = window.Status;
         window.Click("Nach &Updates suchen", Window.Press("OK"));
-        window.Until(() => window.Status != before);
+        Game.Until(() => window.Status != before);
         window.Click("Diagnose &ansehen und kopieren", Window.Press("In die Zwischenablage &kopieren"));
         Assert.EndsWith("Letzter Fehler: Netzwerkfehler", Clipboard.GetText());
     }
