@@ -74,7 +74,8 @@ internal sealed class MainWindow : Form
         // right state.
         game = Installation.Detect(); Sync();
         // The timer passes explain=false so the refresh does not overwrite a result or error text
-        // in the status label. It also skips its turn while an update is running.
+        // in the status label, nor open an error box each turn. It also skips its turn while an
+        // update is running.
         refresh.Tick += (_, _) => { if (!busy) Sync(false); };
         Shown += (_, _) => refresh.Start();
         // Closing is cancelled while busy. UpdateTool clears busy before its own Close so that
@@ -104,7 +105,7 @@ internal sealed class MainWindow : Form
     }
     /// <summary>
     /// Rebuilds the version line and button states from disk. If anything throws, all three actions
-    /// are disabled rather than left in a stale state.
+    /// are disabled rather than left in a stale state, and only an explained run reports the error.
     /// </summary>
     void Sync(bool explain = true)
 {
@@ -124,7 +125,7 @@ try {
         // The checks run in priority order: missing folder, then open game, then ready, then not
         // installed, then outdated.
         if (explain) message.Text = installation is null ? "Bitte den Steam-Spielordner auswaehlen." : locked ? "Zum Installieren oder Entfernen bitte das Spiel schliessen." : ready ? "Startbereit. Fuer Koop startet jeder mit derselben Add-on-Version." : state == "fehlt" ? "How to Fish gefunden. Installiere das Riff, um zu starten." : "Vorhandenes Riff gefunden. Aktualisiere es vor dem Start.";
-} catch (Exception e) { install.Enabled = play.Enabled = remove.Enabled = false; Fail(e); }
+} catch (Exception e) { install.Enabled = play.Enabled = remove.Enabled = false; if (explain) Fail(e); }
     }
     void Browse()
     {

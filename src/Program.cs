@@ -25,12 +25,11 @@ internal static class Program
                 }
                 // args[1] is the game folder; --remove and --status write their result to args[2].
                 // Exit codes: 0 done, 1 error, 2 unknown mode.
-                var installation = new Installation(args[1]);
                 switch (args[0])
                 {
-                    case "--install": installation.Install(); break;
-                    case "--remove": File.WriteAllText(args[2], installation.Remove()); break;
-                    case "--status": File.WriteAllText(args[2], installation.Status()); break;
+                    case "--install": new Installation(args[1]).Install(); break;
+                    case "--remove": File.WriteAllText(args[2], new Installation(args[1]).Remove()); break;
+                    case "--status": File.WriteAllText(args[2], new Installation(args[1]).Status()); break;
                     default: return 2;
                 }
                 return 0;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 
 namespace RiffManager.Tests;
@@ -24,6 +25,24 @@ public class WindowTests : IDisposable
         window.Click("&Deinstallieren", Window.Press("OK"));
         Assert.Equal("Riff entfernt.", window.Status);
         Assert.False(File.Exists(Path.Combine(game, Installation.Plugin)));
+    }
+
+    [Fact]
+    public void The_timed_refresh_disables_the_buttons_on_a_failure_without_an_error_box()
+    {
+        new Installation(game).Install();
+        using var window = new Window().Select("Hilfe und Updates");
+        // The add-on's folder moves away and a link takes its place, which every check refuses.
+        Directory.Move(Path.Combine(game, "BepInEx"), Path.Combine(game, "BepInEx.moved"));
+        Process.Start("ln", "-s BepInEx.moved \"" + Path.Combine(game, "BepInEx") + "\"")!.WaitForExit();
+        bool shown = false;
+        using (window.Answer(dialog => { shown = true; dialog.Close(); }))
+        {
+            Game.Until(() => !window.Enabled("Installation &pruefen"));
+            Application.DoEvents();
+        }
+        Assert.False(window.Enabled("Installation &pruefen"));
+        Assert.False(shown);
     }
 
     [Fact]
