@@ -30,7 +30,7 @@ sealed class Window : IDisposable
         var button = Find<Button>(window, button => button.Text == text);
         Control page = button.Parent;
         while (page is not TabPage) page = page.Parent;
-        ((TabControl)page.Parent).SelectedTab = (TabPage)page;
+        Select(page.Text);
         button.PerformClick();
         Application.DoEvents();
         return this;
