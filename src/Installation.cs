@@ -240,7 +240,7 @@ internal sealed class Installation
         string plugins = Path.Combine(Root, "BepInEx", "plugins");
         var options = new EnumerationOptions { RecurseSubdirectories = true,
             AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = false };
-        bool fuerSie = false;
+        bool foreignApi = false;
         // Another Sturmwrack assembly anywhere under plugins aborts. A foreign MoreFishAPI is
         // accepted once, only if identical to the packaged one and ours is absent; then ours is
         // not written.
@@ -257,18 +257,18 @@ internal sealed class Installation
                     throw new InvalidOperationException("Zweite Riff-Installation im Pluginordner gefunden.");
                 if (name == "MoreFishAPI")
                 {
-                    if (fuerSie || File.Exists(FileAt(Api)) || Hash(File.ReadAllBytes(path)) != Hash(package[Api]))
+                    if (foreignApi || File.Exists(FileAt(Api)) || Hash(File.ReadAllBytes(path)) != Hash(package[Api]))
                         throw new InvalidOperationException("Mehrere oder abweichende MoreFishAPI-Versionen gefunden.");
-                    fuerSie = true;
+                    foreignApi = true;
                 }
             }
         // A loader present but not in the receipt belongs to someone else; it is used only if
         // identical to the packaged BepInEx and its ini targets the preloader.
-        bool ownLoader = File.Exists(FileAt("winhttp.dll")) && !receipt.ContainsKey("winhttp.dll");
-        if (ownLoader && (HashAt("winhttp.dll") != Hash(package["winhttp.dll"])
+        bool foreignLoader = File.Exists(FileAt("winhttp.dll")) && !receipt.ContainsKey("winhttp.dll");
+        if (foreignLoader && (HashAt("winhttp.dll") != Hash(package["winhttp.dll"])
                           || HashAt("BepInEx/core/BepInEx.dll") != Hash(package["BepInEx/core/BepInEx.dll"])))
             throw new InvalidOperationException("Vorhandener Loader ist nicht mit BepInEx 5.4.23.5 identisch.");
-        if (ownLoader && (!File.Exists(FileAt(Ini)) || !Regex.IsMatch(File.ReadAllText(FileAt(Ini)),
+        if (foreignLoader && (!File.Exists(FileAt(Ini)) || !Regex.IsMatch(File.ReadAllText(FileAt(Ini)),
                           @"(?im)^\s*target_assembly\s*=\s*BepInEx[\\/]core[\\/]BepInEx\.Preloader\.dll\s*$")))
             throw new InvalidOperationException("Abweichende gemeinsame Startkonfiguration gefunden.");
         var writes = new Dictionary<string, byte[]>();
@@ -276,7 +276,7 @@ internal sealed class Installation
         foreach (var file in package)
         {
             string key = file.Key;
-            if (fuerSie && key == Api)
+            if (foreignApi && key == Api)
                 continue;
             string current = HashAt(key), wanted = Hash(file.Value);
             if (current == wanted)
@@ -285,7 +285,7 @@ internal sealed class Installation
                 // files, so identical foreign files stay unowned.
                 if (receipt.ContainsKey(key) || legacy && IsMod(key)) receipt[key] = current;
             }
-            else if (!ownLoader || key != Ini)
+            else if (!foreignLoader || key != Ini)
             {
                 // An existing file is overwritten only if the receipt holds its current hash; the
                 // legacy plugin is the one exception.
@@ -317,29 +317,28 @@ internal sealed class Installation
                     owned[key] = HashAt(key);
         // True if a tracked loader file changed or any plugin DLL is untracked or differs from its
         // recorded hash.
-        bool fremd = owned.Any(pair => !IsMod(pair.Key) && File.Exists(FileAt(pair.Key)) && HashAt(pair.Key) != pair.Value)
+        bool foreignContent = owned.Any(pair => !IsMod(pair.Key) && File.Exists(FileAt(pair.Key)) && HashAt(pair.Key) != pair.Value)
                      || (Directory.Exists(Path.Combine(Root, "BepInEx", "plugins"))
                          && Directory.EnumerateFiles(Path.Combine(Root, "BepInEx", "plugins"), "*.dll",
                              new EnumerationOptions { RecurseSubdirectories = true,
                                                       AttributesToSkip = FileAttributes.ReparsePoint })
-                            .Any(path => !owned.TryGetValue(Path.GetRelativePath(Root, path).Replace('\\', '/'), out string owner)
-                                         || Hash(File.ReadAllBytes(path)) != owner));
+                            .Any(path => !owned.TryGetValue(Path.GetRelativePath(Root, path).Replace('\\', '/'), out string recorded)
+                                         || Hash(File.ReadAllBytes(path)) != recorded));
         var skipped = new List<string>();
         // Mod files come first. With foreign content only the plugin is deleted; loader, API and
         // license stay. Changed files are always kept.
-        foreach (var owned_file in owned.OrderByDescending(pair => IsMod(pair.Key)))
+        foreach (var ownedFile in owned.OrderByDescending(pair => IsMod(pair.Key)))
         {
-            string file = FileAt(owned_file.Key);
+            string file = FileAt(ownedFile.Key);
             if (!File.Exists(file)) continue;
-            if (HashAt(owned_file.Key) != owned_file.Value
-                || fremd && (!IsMod(owned_file.Key) || owned_file.Key == Api || owned_file.Key == License))
-                skipped.Add(Path.GetFileName(owned_file.Key));
+            if (HashAt(ownedFile.Key) != ownedFile.Value
+                || foreignContent && (!IsMod(ownedFile.Key) || ownedFile.Key == Api || ownedFile.Key == License))
+                skipped.Add(Path.GetFileName(ownedFile.Key));
             else
                 File.Delete(file);
         }
-        bool keepReceipt = ReceiptExists;
         // The receipt is removed even when files were kept.
-        if (keepReceipt) File.Delete(FileAt(RECEIPT));
+        if (ReceiptExists) File.Delete(FileAt(RECEIPT));
         return skipped.Count == 0 ? "Riff entfernt." : "Erhalten wegen Aenderungen oder anderer Plugins: " + string.Join(", ", skipped);
     }
 
@@ -359,23 +358,23 @@ internal sealed class Installation
     internal string Status()
     {
         string installed = Installed, running = "Spiel geschlossen", game = "unbekannt", state = "unbekannt";
-        foreach (Process game_process in Process.GetProcessesByName("How to Fish"))
-            using (game_process)
+        foreach (Process process in Process.GetProcessesByName("How to Fish"))
+            using (process)
                 try
                 {
                     // Only game processes started from this Root count; access errors leave the
                     // state "unbekannt".
-                    if (!string.Equals(game_process.MainModule.FileName, Path.Combine(Root, Game), StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(process.MainModule.FileName, Path.Combine(Root, Game), StringComparison.OrdinalIgnoreCase))
                         continue;
                     running = "unbekannt";
-                    string marker = Path.Combine(Data, "runtime", game_process.Id + ".txt");
+                    string marker = Path.Combine(Data, "runtime", process.Id + ".txt");
                     if (File.Exists(marker))
                     {
                         string[] lines = File.ReadAllLines(marker);
                         // The start-time ticks in line one stop a marker left by an earlier
                         // process with a reused id from being trusted.
                         if (lines.Length == 4 && long.TryParse(lines[0], out long token)
-                            && token == game_process.StartTime.ToUniversalTime().Ticks
+                            && token == process.StartTime.ToUniversalTime().Ticks
                             && Version.TryParse(lines[1], out _) && Version.TryParse(lines[2], out _)
                             && (lines[3] == "Fische bereit" || lines[3] == "Riff geladen"))
                         {
