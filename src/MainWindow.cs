@@ -108,24 +108,26 @@ internal sealed class MainWindow : Form
     /// are disabled rather than left in a stale state, and only an explained run reports the error.
     /// </summary>
     void Sync(bool explain = true)
-{
-try {
-        var installation = game is null ? null : new Installation(game);
-        string state = installation?.Installed ?? "fehlt";
-        versions.Text = installation?.Status() ?? "Manager 1.2.0    |    Spielordner fehlt";
-        bool locked = Installation.GameOpen();
-        // Only an installed version of exactly "1.3.0" that also passes Ready() counts as
-        // startable. Any other version is offered as an update.
-        bool ready = installation is not null && state == "1.3.0" && installation.Ready();
-        install.Text = ready ? "Installation &pruefen" : state == "fehlt" ? "Riff &installieren" : "Riff &aktualisieren";
-        install.Enabled = installation is not null && !locked && !busy;
-        // Removal needs either a receipt from an earlier install or a detected legacy install.
-        remove.Enabled = installation is not null && !locked && !busy && (installation.ReceiptExists || installation.Legacy);
-        play.Enabled = ready && !busy && !locked;
-        // The checks run in priority order: missing folder, then open game, then ready, then not
-        // installed, then outdated.
-        if (explain) message.Text = installation is null ? "Bitte den Steam-Spielordner auswaehlen." : locked ? "Zum Installieren oder Entfernen bitte das Spiel schliessen." : ready ? "Startbereit. Fuer Koop startet jeder mit derselben Add-on-Version." : state == "fehlt" ? "How to Fish gefunden. Installiere das Riff, um zu starten." : "Vorhandenes Riff gefunden. Aktualisiere es vor dem Start.";
-} catch (Exception e) { install.Enabled = play.Enabled = remove.Enabled = false; if (explain) Fail(e); }
+    {
+        try
+        {
+            var installation = game is null ? null : new Installation(game);
+            string state = installation?.Installed ?? "fehlt";
+            versions.Text = installation?.Status() ?? "Manager 1.2.0    |    Spielordner fehlt";
+            bool locked = Installation.GameOpen();
+            // Only an installed version of exactly "1.3.0" that also passes Ready() counts as
+            // startable. Any other version is offered as an update.
+            bool ready = installation is not null && state == "1.3.0" && installation.Ready();
+            install.Text = ready ? "Installation &pruefen" : state == "fehlt" ? "Riff &installieren" : "Riff &aktualisieren";
+            install.Enabled = installation is not null && !locked && !busy;
+            // Removal needs either a receipt from an earlier install or a detected legacy install.
+            remove.Enabled = installation is not null && !locked && !busy && (installation.ReceiptExists || installation.Legacy);
+            play.Enabled = ready && !busy && !locked;
+            // The checks run in priority order: missing folder, then open game, then ready, then not
+            // installed, then outdated.
+            if (explain) message.Text = installation is null ? "Bitte den Steam-Spielordner auswaehlen." : locked ? "Zum Installieren oder Entfernen bitte das Spiel schliessen." : ready ? "Startbereit. Fuer Koop startet jeder mit derselben Add-on-Version." : state == "fehlt" ? "How to Fish gefunden. Installiere das Riff, um zu starten." : "Vorhandenes Riff gefunden. Aktualisiere es vor dem Start.";
+        }
+        catch (Exception e) { install.Enabled = play.Enabled = remove.Enabled = false; if (explain) Fail(e); }
     }
     void Browse()
     {
@@ -157,8 +159,8 @@ try {
     }
     void Launch()
     {
-try
-{
+        try
+        {
             // Steam can only start its registered copy, so a different chosen folder is rejected.
             // The comparison ignores case because Windows paths do.
             if (!string.Equals(Installation.SteamGame(), game, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Zum Steam-Start bitte den registrierten Steam-Spielordner auswaehlen.");
@@ -182,10 +184,10 @@ try
         message.Text = e.Message; if (tabs.SelectedIndex != 0) MessageBox.Show(this, e.Message, "Sturmwrack-Riff");
     }
     void Open(string url)
-{
-// Shell execution opens the address in the default browser.
-try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-    catch (Exception e) { Fail(e); }
+    {
+        // Shell execution opens the address in the default browser.
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception e) { Fail(e); }
     }
     void ShowAtlas()
     {
