@@ -55,18 +55,17 @@ internal sealed class MainWindow : Form
         Paragraph(news, "Die Koop-Erweiterung 1.1", "Laternenbarsch und Wrackaal bringen euren gemeinsamen Auftrag voran. Der erste Verkauf schaltet den Bausatz fuer den Bergungskutter mit Deckharpune frei. Der zweite entzuendet das Leuchtfeuer.");
         Paragraph(help, "Mit Freunden spielen", "Alle installieren dieselbe Add-on-Version und starten mit Riff. Der Host laedt die Welt und laedt die Crew ueber Steam ein. Nutzt eine eigene Welt fuer das Add-on. J oeffnet das Logbuch. G uebernimmt das Ruder. WASD steuert. H feuert die Harpune.");
         Row(help, (new Button(), "Nach &Updates suchen", UpdateTool), (new Button(), "Diagnose &ansehen und kopieren", Diagnostics));
-        Row(help, (new Button(), "&Problem melden", () => Open("https://priralor.rocks/requests/?tool=sturmwrack")));
+        Row(help, (new Button(), "&Problem melden", () => Open(Website + "requests/?tool=sturmwrack")));
         Paragraph(help, "Wiederherstellung", "Beim Update bleibt die vorherige Manager-Datei neben der EXE als .priralor-old erhalten. Zum Wiederherstellen den Manager schliessen und diese Kopie wieder als SturmwrackManager.exe starten.");
         foreach (var tab in new[] { start, help })
         {
             var links = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, WrapContents = true };
-            var items = new (string, string)[] { ("Priralor-Toolseite", Website + "tools/sturmwrack-riff/"), ("Priralor auf Ko-fi", "https://ko-fi.com/priralor") };
-            foreach (var entry in items)
+            foreach (var entry in new (string Text, string Url)[] { ("Priralor-Toolseite", Website + "tools/sturmwrack-riff/"), ("Priralor auf Ko-fi", "https://ko-fi.com/priralor") })
             {
-                var link = new LinkLabel { Text = entry.Item1, AutoSize = true, Margin = new(0, 8, 18, 8), TabStop = true };
+                var link = new LinkLabel { Text = entry.Text, AutoSize = true, Margin = new(0, 8, 18, 8), TabStop = true };
                 // In C#, each foreach iteration has its own entry variable, so each link opens its
                 // own address.
-                link.LinkClicked += (_, _) => Open(entry.Item2); links.Controls.Add(link);
+                link.LinkClicked += (_, _) => Open(entry.Url); links.Controls.Add(link);
             }
             tab.Controls.Add(links);
         }
@@ -113,11 +112,11 @@ internal sealed class MainWindow : Form
         {
             var installation = game is null ? null : new Installation(game);
             string state = installation?.Installed ?? "fehlt";
-            versions.Text = installation?.Status() ?? "Manager 1.2.0    |    Spielordner fehlt";
+            versions.Text = installation?.Status() ?? "Manager " + Installation.Tool + "    |    Spielordner fehlt";
             bool locked = Installation.GameOpen();
-            // Only an installed version of exactly "1.3.0" that also passes Ready() counts as
+            // Only an installed version of exactly Installation.Mod that also passes Ready() counts as
             // startable. Any other version is offered as an update.
-            bool ready = installation is not null && state == "1.3.0" && installation.Ready();
+            bool ready = installation is not null && state == Installation.Mod && installation.Ready();
             install.Text = ready ? "Installation &pruefen" : state == "fehlt" ? "Riff &installieren" : "Riff &aktualisieren";
             install.Enabled = installation is not null && !locked && !busy;
             // Removal needs either a receipt from an earlier install or a detected legacy install.
@@ -210,7 +209,7 @@ internal sealed class MainWindow : Form
     {
         // The report holds the status line plus the last failure category, never an exception
         // message.
-        string report = (game is null ? "Manager 1.2.0 | Spielordner fehlt" : new Installation(game).Status()) + "\r\nLetzter Fehler: " + last;
+        string report = (game is null ? "Manager " + Installation.Tool + " | Spielordner fehlt" : new Installation(game).Status()) + "\r\nLetzter Fehler: " + last;
         using var dialog = new Form { Text = "Diagnose vor dem Kopieren", StartPosition = FormStartPosition.CenterParent, ClientSize = new(570, 235), Font = Font };
         var text = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, Text = report, ScrollBars = ScrollBars.Vertical, AccessibleName = "Diagnosetext" };
         var copy = new Button { Text = "In die Zwischenablage &kopieren", Dock = DockStyle.Bottom, AutoSize = true }; copy.Click += (_, _) => { Clipboard.SetText(report); dialog.Close(); };
@@ -227,7 +226,7 @@ internal sealed class MainWindow : Form
         if (busy) return; busy = true; tabs.Enabled = false;
         try
         {
-            var plan = await Task.Run(() => Priralor.Updater.Prepare(Website, "sturmwrack", "1.2.0"));
+            var plan = await Task.Run(() => Priralor.Updater.Prepare(Website, "sturmwrack", Installation.Tool));
             // busy is cleared before Close, since FormClosing cancels while busy. On "No", the
             // staged files are deleted.
             if (MessageBox.Show(this, "Geprueftes Update " + plan.Version + " installieren und Manager neu starten?", "Priralor-Update", MessageBoxButtons.YesNo) == DialogResult.Yes)
